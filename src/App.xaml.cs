@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace SelfCTRL
+{
+    public partial class App : Application
+    {
+    }
+}
