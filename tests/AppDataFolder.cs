@@ -10,9 +10,9 @@ namespace SelfCTRL.Tests
 {
     /// <summary>
     /// Points Environment.SpecialFolder.ApplicationData (XDG_CONFIG_HOME off Windows) at a new
-    /// empty folder for each test.
+    /// empty folder for each test, removed after it.
     /// </summary>
-    public abstract class AppDataFolder
+    public abstract class AppDataFolder : IDisposable
     {
         protected readonly string Root = Path.Combine(Path.GetTempPath(), "selfctrl-tests-" + Guid.NewGuid().ToString("N"));
 
@@ -23,5 +23,7 @@ namespace SelfCTRL.Tests
         }
 
         protected string AppFolder => Path.Combine(Root, "SelfCTRL");
+
+        public void Dispose() => Directory.Delete(Root, recursive: true);
     }
 }
