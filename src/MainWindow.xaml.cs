@@ -270,6 +270,9 @@ namespace SelfCTRL
                 }
                 catch (Exception ex)
                 {
+                    // Stopping as the STOP button does disposes the failed monitor, so the window
+                    // does not stay running with no capture.
+                    StartStopButton_Click(sender, e);
                     MessageBox.Show("Switch micro impossible : " + ex.Message);
                 }
             }
@@ -305,8 +308,9 @@ namespace SelfCTRL
             _underB = (byte)UnderBSlider.Value;
             _underL = (int)UnderLSlider.Value;
             UpdateUnderPreviewAndLabels();
-            // The lamps change only when the under colour is the one currently shown.
-            if (_running && _lastStateOverThreshold == false)
+            // The lamps change only when the under colour is the one currently shown; no-LED mode
+            // keeps them black.
+            if (_running && _lastStateOverThreshold == false && !_noLedMode)
             {
                 var (r, g, b) = EffectiveUnderColor();
                 _lampController?.SetCurrentColor(r, g, b);
@@ -336,8 +340,8 @@ namespace SelfCTRL
             _overB = (byte)OverBSlider.Value;
             _overL = (int)OverLSlider.Value;
             UpdateOverPreviewAndLabels();
-            // The lamps change only when the last state is over.
-            if (_running && _lastStateOverThreshold == true)
+            // The lamps change only when the last state is over and no-LED mode is off.
+            if (_running && _lastStateOverThreshold == true && !_noLedMode)
             {
                 var (r, g, b) = EffectiveOverColor();
                 _lampController?.SetCurrentColor(r, g, b);
@@ -375,6 +379,9 @@ namespace SelfCTRL
                 MessageBox.Show("Échec sauvegarde :\n" + error, "SelfCTRL", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
+            // A click while the marker shows leaves the pending restore to put the label back;
+            // capturing the marker would make it stay.
+            if (SaveButton.Content is "✓ SAVED") return;
             // The label is captured before it changes and restored 1200 ms later by a dispatcher
             // continuation, without blocking the UI.
             var orig = SaveButton.Content;
@@ -431,6 +438,10 @@ namespace SelfCTRL
             }
             catch (Exception ex)
             {
+                // The failed monitor is released here, or the next Start would overwrite it.
+                _audioMonitor?.Stop();
+                _audioMonitor?.Dispose();
+                _audioMonitor = null;
                 MessageBox.Show("Démarrage micro impossible : " + ex.Message);
             }
         }
@@ -449,6 +460,9 @@ namespace SelfCTRL
             // not held up by drawing.
             Dispatcher.BeginInvoke(new Action(() =>
             {
+                // A reading queued before Stop or a microphone switch comes from a monitor that is
+                // gone; drawing it would relight the cleared meter and record a stale state.
+                if (sender != _audioMonitor) return;
                 CurrentDbText.Text = double.IsNegativeInfinity(dbLevel) ? "—" : $"{dbLevel:F1} dBFS";
                 double clamped = Math.Max(-60, Math.Min(0, dbLevel));
                 // For example, -30 dBFS lights round(30/60*24) = 12 segments; negative infinity
